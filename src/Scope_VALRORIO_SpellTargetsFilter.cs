@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using VALRORIO.Configs;
+using VALRORIO.Data;
+using VALRORIO.Utils;
 
 namespace VALRORIO
 {

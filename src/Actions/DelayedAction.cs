@@ -26,7 +26,7 @@ namespace VALRORIO.Actions
 		{
 			OnExecuted += onExecuted;
 			Duration = delay;
-			Start(source, null);
+			Start(source, (Warrior)null);
 		}
 		
 		protected override void OnFinished ()

@@ -56,8 +56,8 @@ namespace VALRORIO.Actions
             int y = source.y;
             switch (spellConfig.targetPosition)
             {
-                case SpellConfig.TargetPosition.Source:
-                    // For Source targeting, the hit box is centred half its width in front of the
+                case SpellConfig.TargetPosition.front:
+                    // For front targeting, the hit box is centred half its width in front of the
                     // source's leading edge.
                     x = source.isLeftSide ? (source.right + spellConfig.affectWidth / 2) : (source.left - spellConfig.affectWidth / 2);
                     break;

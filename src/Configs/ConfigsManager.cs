@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 
-using SimpleJSON;
-
 using VALRORIO.Actions;
 
 namespace VALRORIO.Configs

@@ -55,6 +55,7 @@ namespace VALRORIO.Configs
             tapToLaunch,
             attackToLaunch,
             passive,
+            bigSpell,
         }
 
         public enum WeaponRepeatType
@@ -150,7 +151,7 @@ namespace VALRORIO.Configs
         public BranchSpellConfig[] branchs;
 
         // 是否限定目标组
-        public TargetGroup targetGroup = global::TargetGroup.enemy;
+        public TargetGroup targetGroup = TargetGroup.enemy;
 
         // 攻击时延时(秒)
         public float delayTime;
@@ -200,7 +201,7 @@ namespace VALRORIO.Configs
 
         public bool AttackEnemy
         {
-            get { return targetGroup == global::TargetGroup.enemy; }
+            get { return targetGroup == TargetGroup.enemy; }
         }
 
         // 该技能是否附带伤害属性
