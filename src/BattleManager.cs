@@ -76,6 +76,7 @@ namespace VALRORIO
         bool revertShow;
         int warriorId;
         PathManager simulator;
+        FinishVerifier finishVerifier;
 
         /// <summary>
         /// Converts seconds to whole frames, for example 1.5 s to 75 frames.
@@ -478,6 +479,12 @@ namespace VALRORIO
                     else
                     {
                         simulator.Update();
+                        // A fight that has stalled ends as a timeout, on the same frame in a replay.
+                        finishVerifier.Update();
+                        if(finishVerifier.CanFinish)
+                        {
+                            Finish(false, true, false);
+                        }
                     }
                     timeupLeftTime -= FixedFrameTime;
                     if(timeupLeftTime < 0)
@@ -762,6 +769,7 @@ namespace VALRORIO
             // There are four path cells per unit, plus one extra row on each side to match the +1
             // Y offset. With 5 grid rows that gives 22 path rows.
             simulator = new PathManager(gridRows * 4 + 2, MaxColumns * 4);
+            finishVerifier = new FinishVerifier(LeftArmy, RightArmy);
             playbackRecorder = new PlaybackRecorder();
             playbackRecorder.Start(leftArmyConfig, rightArmyConfig, randomSeed, mode);
 

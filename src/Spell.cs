@@ -423,6 +423,7 @@ namespace VALRORIO
             attackTimeControll.Reset(source.Random);
             switch (config.triggerType)
             {
+                case SpellConfig.TriggerType.bigSpell:
                 case SpellConfig.TriggerType.tapToLaunch:
                     if (!InitiativeTrigger(true))
                     {

@@ -14,9 +14,6 @@ namespace VALRORIO
     /// </summary>
     public class Warrior
     {
-        /// <summary>
-        /// The fighting states lie between idle and win: IsFighting reads that range.
-        /// </summary>
         public enum State
         {
             idle,
@@ -352,7 +349,11 @@ namespace VALRORIO
 
         public State WarriorState { get { return state; } }
 
-        public bool IsFighting { get { return state > State.idle && state < State.win; } }
+        /// <summary>
+        /// On the field of a battle that is fighting, and alive. A warrior that joins the fight
+        /// late fights from the moment its army adds it, so it receives the army's halos.
+        /// </summary>
+        public bool IsFighting { get { return battleManager.IsFighting && !IsDead; } }
 
         public bool IsDead { get { return state == State.dead; } }
 
@@ -365,8 +366,8 @@ namespace VALRORIO
         public bool IsSpelling { get { return state == State.attack && attackIsSpell; } }
 
         /// <summary>
-        /// Positive when a spell may start now; otherwise why not: faint, stone, or busy
-        /// (FailUnknown) with an attack, a wait, a knock-back or a rush.
+        /// Positive when a spell may start now, a plain attack giving way to it; otherwise why not:
+        /// faint, stone, or busy (FailUnknown) with a spell, a wait, a knock-back or a rush.
         /// </summary>
         public int SpellableStatus
         {
@@ -374,8 +375,16 @@ namespace VALRORIO
             {
                 if (GetDynamicAbility(AbilityType.faint) > 0) return Spell.FailFaint;
                 if (GetDynamicAbility(AbilityType.stone) > 0) return Spell.FailStone;
-                if (state != State.fight && state != State.move) return Spell.FailUnknown;
-                return 1;
+                switch (state)
+                {
+                    case State.fight:
+                    case State.move:
+                        return 1;
+                    case State.attack:
+                        return attackIsSpell ? Spell.FailUnknown : 1;
+                    default:
+                        return Spell.FailUnknown;
+                }
             }
         }
 
@@ -522,14 +531,20 @@ namespace VALRORIO
         }
 
         /// <summary>
-        /// One frame: effects tick, every second poison, autoHp and OnPerSecond, then spells, then
-        /// what the state does. While a big spell freezes the battle only its caster goes on.
+        /// One frame: every second poison, autoHp and OnPerSecond, then the effects tick, then
+        /// spells, then what the state does. While a big spell freezes the battle only its caster
+        /// goes on.
         /// </summary>
         internal void Update()
         {
             if (!IsFighting || (battleManager.IsFreezing && !freezeRequested))
             {
                 return;
+            }
+            if (++perSecondFrame >= BattleManager.FPS)
+            {
+                perSecondFrame = 0;
+                UpdatePerSecond();
             }
             for (int i = 0; i < effects.Length; ++i)
             {
@@ -538,25 +553,23 @@ namespace VALRORIO
                     effects[i].Update(this, 1);
                 }
             }
-            if (++perSecondFrame >= BattleManager.FPS)
-            {
-                perSecondFrame = 0;
-                UpdatePerSecond();
-            }
             spellBehavior.Update(BattleManager.FixedFrameTime, GetScale(AbilityType.coolDownScale));
             if (ghostBehaviour != null)
             {
                 ghostBehaviour.Update(1);
             }
-            switch (state)
+            if (state == State.fight || state == State.move)
             {
-                case State.fight:
-                case State.move:
-                    Act();
-                    break;
-                case State.attack:
+                Act();
+            }
+            else
+            {
+                // An agent that was mid-step when the state changed stops once the step is done.
+                StopAgent();
+                if (state == State.attack)
+                {
                     UpdateAttack();
-                    break;
+                }
             }
         }
 
@@ -590,12 +603,18 @@ namespace VALRORIO
                 StopAgent();
                 return;
             }
-            if (spellBehavior.TryTriggerByAttack(this) < 0 && state != State.attack)
+            int result = spellBehavior.TryTriggerByAttack(this);
+            if (state == State.attack)
+            {
+                return;
+            }
+            if (result < 0)
             {
                 MoveToTarget();
             }
-            else if (state != State.attack)
+            else
             {
+                // The default spell's target is in reach and the spell cools down.
                 state = State.fight;
                 StopAgent();
             }
@@ -1015,7 +1034,7 @@ namespace VALRORIO
             actions.Foreach(action =>
             {
                 var revert = action as PassiveRevertAction;
-                if (revert != null && revert.config != null && revert.GetSpellType() == spellType)
+                if (revert != null && revert.GetSpellType() == spellType)
                 {
                     revert.ClearDuration();
                 }

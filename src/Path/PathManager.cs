@@ -387,17 +387,27 @@ namespace VALRORIO.Path
                 var nearLeft = current.left + first * offset;
                 if (nearLeft >= 0 && nearLeft < columns && CanPass(agent, new LeftTop(nearLeft, top)))
                 {
-                    agent.TranslateToLeftTop(nearLeft, top);
-                    return true;
+                    return Settle(agent, nearLeft, top);
                 }
                 var farLeft = current.left - first * offset;
                 if (offset > 0 && farLeft >= 0 && farLeft < columns && CanPass(agent, new LeftTop(farLeft, top)))
                 {
-                    agent.TranslateToLeftTop(farLeft, top);
-                    return true;
+                    return Settle(agent, farLeft, top);
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// TranslateToLeftTop leaves an unchanged cell alone, so the smooth position is put back
+        /// onto the cell here as well.
+        /// </summary>
+        bool Settle(Agent agent, int left, int top)
+        {
+            agent.TranslateToLeftTop(left, top);
+            agent.interpolateX = left + .5f * agent.width;
+            agent.interpolateY = top + .5f * agent.height;
+            return true;
         }
 
         bool IsInGrid(int left, int top)

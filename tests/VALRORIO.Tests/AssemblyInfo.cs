@@ -1,0 +1,2 @@
+// ConfigsManager is one instance for the process, so tests that fill it must not run at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
