@@ -14,8 +14,8 @@ class Program
     {
         var warriors = new Dictionary<int, WarriorConfig[]>
         {
-            { Hero, Unit(Hero, WarriorCategory.Hero, 1200, 60, 2, Slash, BigSlash) },
-            { Soldier, Unit(Soldier, WarriorCategory.Soldier, 400, 30, 2, Stab) },
+            { Hero, Unit(Hero, WarriorCategory.Hero, 2500, 60, 2, Slash, BigSlash) },
+            { Soldier, Unit(Soldier, WarriorCategory.Soldier, 200, 30, 2, Stab) },
             { Monster, Unit(Monster, WarriorCategory.Monster, 500, 35, 1.5f, Arrow) },
             { Wall, Unit(Wall, WarriorCategory.Wall, 3000, 0, 0) },
         };
@@ -25,7 +25,7 @@ class Program
             { Slash, Spell(Slash, SpellConfig.TriggerType.attackToLaunch, 1, 0.5f, 0) },
             { BigSlash, Spell(BigSlash, SpellConfig.TriggerType.bigSpell, 3, 4, 0) },
             { Stab, Spell(Stab, SpellConfig.TriggerType.attackToLaunch, 1, 0.5f, 0) },
-            { Arrow, Spell(Arrow, SpellConfig.TriggerType.attackToLaunch, 1, 5, 8) },
+            { Arrow, Spell(Arrow, SpellConfig.TriggerType.attackToLaunch, 1, 3, 8) },
         };
         spells[BigSlash][0].executeType = SpellConfig.SpellExecuteType.aoe;
         spells[BigSlash][0].AffectHeight = 3;
@@ -42,7 +42,7 @@ class Program
         var right = new ArmyInfo();
         for (int row = 0; row < 5; ++row)
         {
-            right.AllWarriors.Add(Place(Monster, row % 2, row));
+            right.AllWarriors.Add(Place(Monster, 2 + row % 2, row));
         }
         right.AllWarriors.Add(Place(Wall, 0, 0));
 

@@ -208,8 +208,9 @@ namespace VALRORIO.Path
 
         /// <summary>
         /// A free position from which the agent has the target in reach (path distance zero on
-        /// both axes). Only the reach box around the target is scanned, top to bottom and left to
-        /// right; the nearest position to the agent wins and the first one scanned breaks ties.
+        /// both axes). The box scanned is where Agent.GetPathDistance gives zero, kept inside the
+        /// grid, top to bottom and left to right; the nearest position to the agent wins and the
+        /// first one scanned breaks ties.
         /// </summary>
         public bool GetAvailableSlot(Agent agent, Agent target, ref LeftTop slot)
         {
@@ -232,7 +233,6 @@ namespace VALRORIO.Path
                 {
                     var distance = current.GetDistance(left, top);
                     if (distance >= bestDistance) continue;
-                    if (!IsInReach(agent, left, top, target, targetLeft, targetTop)) continue;
                     var candidate = new LeftTop(left, top);
                     if (!CanPass(agent, candidate)) continue;
                     best = candidate;
@@ -245,38 +245,6 @@ namespace VALRORIO.Path
                 slot = best;
             }
             return found;
-        }
-
-        /// <summary>
-        /// Agent.GetPathDistance for the agent standing at (left, top): true when it is zero on both
-        /// axes.
-        /// </summary>
-        static bool IsInReach(Agent agent, int left, int top, Agent target, int targetLeft, int targetTop)
-        {
-            var x = targetLeft - left;
-            if (x > 0)
-            {
-                x -= agent.width + agent.affectX + agent.penaltySize + target.penaltySize;
-                if (x < 0) x = 0;
-            }
-            else if (x < 0)
-            {
-                x += target.width + agent.affectX + agent.penaltySize + target.penaltySize;
-                if (x > 0) x = 0;
-            }
-            if (x != 0) return false;
-            var y = targetTop - top;
-            if (y > 0)
-            {
-                y -= agent.height + agent.affectY + agent.penaltySize + target.penaltySize - 1;
-                if (y < 0) y = 0;
-            }
-            else if (y < 0)
-            {
-                y += target.height + agent.affectY + agent.penaltySize + target.penaltySize - 1;
-                if (y > 0) y = 0;
-            }
-            return y == 0;
         }
 
         /// <summary>

@@ -32,9 +32,9 @@ namespace VALRORIO.Tests
         }
 
         [Fact]
-        public void SoldierOffFailsWithAnySoldier()
+        public void SoldierOffFailsWithEvenOneSoldier()
         {
-            var battle = Prepare(Tables.LeftArmy);
+            var battle = Prepare(() => Tables.Army(Tables.Place(Tables.Hero, 1, 2), Tables.Place(Tables.Soldier, 0, 0)));
             Assert.False(Pass(battle.LeftArmy, SoldierOff, 0));
             Assert.True(Pass(battle.RightArmy, SoldierOff, 0));
         }

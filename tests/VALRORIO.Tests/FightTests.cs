@@ -72,9 +72,7 @@ namespace VALRORIO.Tests
         public void WarriorsWalkTowardEachOtherWithoutOverlapping()
         {
             var battle = Tables.NewBattle();
-            // The monsters stand at the back, out of their arrows' reach.
-            var right = Tables.Army(Tables.Place(Tables.Monster, 6, 1), Tables.Place(Tables.Monster, 7, 3), Tables.Place(Tables.Wall, 0, 0));
-            battle.PrepareFight(Tables.LeftArmy(), right, BattleMode.PVE);
+            battle.PrepareFight(Tables.LeftArmy(), Tables.RightArmy(), BattleMode.PVE);
             battle.Fight();
             var start = Fighting(battle).ToDictionary(warrior => warrior, warrior => warrior.x);
 
@@ -118,7 +116,7 @@ namespace VALRORIO.Tests
             };
             pvp.OnFreezingStart += () => Assert.Fail("PVP never freezes");
             var rightWithHero = Tables.RightArmy();
-            rightWithHero.AllWarriors.Add(Tables.Place(Tables.Hero, 2, 2));
+            rightWithHero.AllWarriors.Add(Tables.Place(Tables.Hero, 4, 2));
             pvp.FightToEnd(Tables.LeftArmy(), rightWithHero, BattleMode.PVP);
             Assert.True(pvp.LeftArmy.IsAutoSpell && pvp.RightArmy.IsAutoSpell);
             Assert.True(casts[true] > 0 && casts[false] > 0);
@@ -214,7 +212,7 @@ namespace VALRORIO.Tests
             battle.Fight();
 
             Assert.Equal(100, battle.LeftFirstHero.GetDynamicAbility(AbilityType.attack));
-            Assert.Equal(1500, battle.LeftFirstHero.maxHp);
+            Assert.Equal(2800, battle.LeftFirstHero.maxHp);
         }
     }
 }

@@ -75,6 +75,7 @@ namespace VALRORIO.Tests
             var manager = new PathManager(Rows, 80);
             var agent = Add(manager, 3, 9);
             var target = Add(manager, 40, 9);
+            // A tall agent across the straight line (padded rows 4 to 15).
             manager.AddAgent(20, 5, 2, 10, 1, 0, 0);
             Chase(agent, target);
             var movers = new List<Agent> { agent };

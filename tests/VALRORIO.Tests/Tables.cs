@@ -23,9 +23,9 @@ namespace VALRORIO.Tests
             Warriors = new Dictionary<int, WarriorConfig[]>();
             Spells = new Dictionary<int, SpellConfig[]>();
             Equips = new Dictionary<int, EquipConfig>();
-            AddUnit(Hero, WarriorCategory.Hero, 1200, 60, 2, Slash, BigSlash).abilities =
+            AddUnit(Hero, WarriorCategory.Hero, 2500, 60, 2, Slash, BigSlash).abilities =
                 new[] { new Ability(AbilityType.energyRestorePerSec, 200) };
-            AddUnit(Soldier, WarriorCategory.Soldier, 400, 30, 2, Stab);
+            AddUnit(Soldier, WarriorCategory.Soldier, 200, 30, 2, Stab);
             AddUnit(Monster, WarriorCategory.Monster, 500, 35, 1.5f, Arrow);
             AddUnit(Wall, WarriorCategory.Wall, 3000, 0, 0);
             AddSpell(Slash, SpellConfig.TriggerType.attackToLaunch, 1, 0.5f);
@@ -33,7 +33,7 @@ namespace VALRORIO.Tests
             bigSlash.executeType = SpellConfig.SpellExecuteType.aoe;
             bigSlash.AffectHeight = 3;
             AddSpell(Stab, SpellConfig.TriggerType.attackToLaunch, 1, 0.5f);
-            AddSpell(Arrow, SpellConfig.TriggerType.attackToLaunch, 1, 5).WeaponSpeed = 8;
+            AddSpell(Arrow, SpellConfig.TriggerType.attackToLaunch, 1, 3).WeaponSpeed = 8;
             Load();
         }
 
@@ -121,8 +121,8 @@ namespace VALRORIO.Tests
 
         public static ArmyInfo RightArmy()
         {
-            return Army(Place(Monster, 0, 0), Place(Monster, 1, 1), Place(Monster, 0, 2), Place(Monster, 1, 3),
-                Place(Monster, 0, 4), Place(Wall, 0, 0));
+            return Army(Place(Monster, 2, 0), Place(Monster, 3, 1), Place(Monster, 2, 2), Place(Monster, 3, 3),
+                Place(Monster, 2, 4), Place(Wall, 0, 0));
         }
     }
 }

@@ -123,10 +123,10 @@ namespace VALRORIO.Tests
             battle.deltaHpManager.Flush();
             bullet.Heal(heal.Effects[0], soldier, 1);
             battle.deltaHpManager.Flush();
-            Assert.Equal(370, soldier.currentHp);
+            Assert.Equal(170, soldier.currentHp);
             bullet.Heal(heal.Effects[0], soldier, 1);
             battle.deltaHpManager.Flush();
-            Assert.Equal(400, soldier.currentHp);
+            Assert.Equal(200, soldier.currentHp);
         }
 
         [Fact]
