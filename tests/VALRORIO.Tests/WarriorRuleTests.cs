@@ -106,6 +106,33 @@ namespace VALRORIO.Tests
         }
 
         [Fact]
+        public void AHitThatInterruptsCutsASpellAndHoldsTheTargetForItsHurtDuration()
+        {
+            var battle = StartStill();
+            var soldier = LeftOf(battle);
+            var monster = RightOf(battle);
+            var stab = Tables.Spells[Tables.Stab][0];
+            stab.hurtDuration = 0.5f;
+            var bullet = new Bullet();
+            bullet.Initiate(soldier, stab);
+
+            // Without interrupt power the hit only hurts.
+            monster.StartAttack(monster.spellBehavior.DefaultSpell, true, monster.x, monster.y);
+            bullet.Execute(monster, 1);
+            Assert.True(monster.IsSpelling);
+
+            stab.interruptPower = 1;
+            bullet.Execute(monster, 1);
+            Assert.Equal(Warrior.State.wait, monster.WarriorState);
+            Assert.Equal(1, battle.LeftArmy.SpellInterruptCount);
+
+            Run(battle, 0.48f);
+            Assert.Equal(Warrior.State.wait, monster.WarriorState);
+            Run(battle, 0.04f);
+            Assert.Equal(Warrior.State.fight, monster.WarriorState);
+        }
+
+        [Fact]
         public void HealingWorksOnlyOnTheHurtAndStopsAtMaxHp()
         {
             var battle = StartStill();
