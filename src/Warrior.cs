@@ -9,7 +9,7 @@ using VALRORIO.Utils;
 namespace VALRORIO
 {
     /// <summary>
-    /// One unit on the field. Places are in path units (four a grid unit); time runs in frames of
+    /// One unit on the field. Places are in path units (four to a grid unit); time runs in frames of
     /// 1/50 s. It is placed idle, fights from StartFight on, and ends dead, won or lost.
     /// </summary>
     public class Warrior
@@ -403,7 +403,8 @@ namespace VALRORIO
         }
 
         /// <summary>
-        /// Placed on the field: the abilities are built here, as the army reads them before the fight.
+        /// Placed on the field: the abilities are built here, as the army reads them before the
+        /// fight.
         /// </summary>
         internal void StartIdle()
         {
