@@ -366,6 +366,14 @@ namespace VALRORIO
         public bool IsSpelling { get { return state == State.attack && attackIsSpell; } }
 
         /// <summary>
+        /// Faint or stone: the warrior may neither act nor walk.
+        /// </summary>
+        bool IsHeld
+        {
+            get { return GetDynamicAbility(AbilityType.faint) > 0 || GetDynamicAbility(AbilityType.stone) > 0; }
+        }
+
+        /// <summary>
         /// Positive when a spell may start now, a plain attack giving way to it; otherwise why not:
         /// faint, stone, or busy (FailUnknown) with a spell, a wait, a knock-back or a rush.
         /// </summary>
@@ -503,8 +511,7 @@ namespace VALRORIO
             {
                 return;
             }
-            SetState(State.dead);
-            spellBehavior.SetIdle();
+            End(State.dead);
             if (agent != null)
             {
                 agent.Remove();
@@ -598,8 +605,7 @@ namespace VALRORIO
         /// </summary>
         void Act()
         {
-            int status = SpellableStatus;
-            if (status == Spell.FailFaint || status == Spell.FailStone)
+            if (IsHeld)
             {
                 StopAgent();
                 return;
@@ -665,8 +671,7 @@ namespace VALRORIO
 
         void UpdateAttack()
         {
-            int status = SpellableStatus;
-            if (status == Spell.FailFaint || status == Spell.FailStone)
+            if (IsHeld)
             {
                 StartNextState();
                 return;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace VALRORIO.Data
 {
@@ -17,12 +18,12 @@ namespace VALRORIO.Data
         /// </summary>
         public int GetHeroCount()
         {
-            return AllWarriors.FindAll(info => info.config.IsHero).Count;
+            return AllWarriors.Count(info => info.config.IsHero);
         }
 
         public int GetSoldierCount()
         {
-            return AllWarriors.FindAll(info => info.config.IsSoldier).Count;
+            return AllWarriors.Count(info => info.config.IsSoldier);
         }
     }
 }
