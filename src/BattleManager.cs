@@ -882,15 +882,15 @@ namespace VALRORIO
         }
 
         /// <summary>
-        /// Feeds 5 s, or 250 frames, per call until Finished. This must be called only after Fight
-        /// has put the battle into Fighting.
+        /// Feeds 5 s, or 250 frames, per call until the battle is no longer Fighting. A battle
+        /// that Fight did not start returns at once, with no result of its own.
         /// </summary>
         public BattleResult UpdateToEnd()
         {
             while(true)
             {
                 Update(5);
-                if(IsFinished)
+                if(!IsFighting)
                 {
                     break;
                 }

@@ -142,8 +142,8 @@ namespace VALRORIO
 
         /// <summary>
         /// Absorbs a positive amount from positive entries in order and returns what is left. With
-        /// entries 30 and 50, an input of 60 leaves 0 and 20 and returns 0. Non-positive input is
-        /// returned unchanged.
+        /// entries 30 and 50, an input of 60 leaves 0 and 20, so Value 20, and returns 0.
+        /// Non-positive input is returned unchanged.
         /// </summary>
         public float Sorb(float value)
         {
@@ -166,6 +166,7 @@ namespace VALRORIO
                         }
                     }
                 }
+                UpdateTotalValue();
             }
             return value;
         }

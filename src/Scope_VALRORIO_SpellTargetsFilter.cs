@@ -95,9 +95,11 @@ namespace VALRORIO
                             }
                             break;
                         case SpellConfig.TargetPriority.heroWeakest:
+                            // The soldier offset is above the HP term's 10000, so soldiers still
+                            // sort after every hero.
                             if (w.IsSoldier)
                             {
-                                w.sortWeight += 10000.0f;
+                                w.sortWeight += 20000.0f;
                             }
                             // At 10000, HP rate outweighs distance, so the weakest target wins
                             // unless rates are equal.
@@ -138,7 +140,7 @@ namespace VALRORIO
                         case SpellConfig.TargetPriority.heroWeakest:
                             if (w.IsSoldier)
                             {
-                                w.sortWeight += 10000.0f;
+                                w.sortWeight += 20000.0f;
                             }
                             w.sortWeight += w.HpRate * 10000.0f;
                             break;

@@ -42,6 +42,7 @@ namespace VALRORIO
             if (configs != null && configs.Length > 0)
             {
                 this.defaultSpell = null;
+                this.bigSpell = null;
                 spells = new Spell[configs.Length];
                 for (int i = 0; i < spells.Length; i++)
                 {

@@ -137,12 +137,21 @@ namespace VALRORIO.Actions
             return true;
         }
 
+        /// <summary>
+        /// Also releases the previous frame's chain, which Move has not handed on when the shove
+        /// ended before it.
+        /// </summary>
         internal void ReleaseAll()
         {
             for (int i = 0; i < targets.Count; i++)
             {
                 Release(targets.Get(i));
             }
+            for (int i = 0; i < previousTargets.Count; i++)
+            {
+                Release(previousTargets.Get(i));
+            }
+            previousTargets.Clear();
         }
 
         /// <summary>

@@ -221,9 +221,11 @@ namespace VALRORIO.Actions
             this.targets.Set(0, nextTarget);
 
             // Each bounce multiplies the strength again, so after n bounces the rate is
-            // bouncePower raised to the power n.
-            effectRate *= spellConfig.bouncePower;
+            // bouncePower raised to the power n. Restart sets the rate back to 1, so it is kept
+            // aside over it.
+            float rate = effectRate * spellConfig.bouncePower;
             Restart();
+            effectRate = rate;
         }
         
         protected override void UpdateInternal()

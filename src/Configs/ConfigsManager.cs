@@ -293,11 +293,13 @@ namespace VALRORIO.Configs
             var level = spellConfig.level;
             SpellConfig[] configs;
             spellConfigs.TryGetValue(key, out configs);
-            // A missing or empty entry becomes a single-element array whatever the level. Because
-            // GetItem clamps the index, every level then resolves to this config.
+            // A missing or empty entry becomes an array up to this level, every slot holding this
+            // config. Because GetItem clamps the index, every level then resolves to this config,
+            // and a later, higher level lands in its own slot.
             if (configs == null || configs.Length == 0)
             {
-                configs = new SpellConfig[]{spellConfig};
+                configs = new SpellConfig[level + 1];
+                Array.Fill(configs, spellConfig);
                 spellConfigs[key] = configs;
             }
             else if (configs.Length <= level)

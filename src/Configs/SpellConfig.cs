@@ -748,7 +748,8 @@ namespace VALRORIO.Configs
         private WeaponAction CreateTraceAction(Warrior source, bool through)
         {
             WeaponAction action = null;
-            if (through)
+            // A weapon without speed hits at once, so it cannot fly through.
+            if (through && weaponSpeed != 0)
             {
                 var tra = source.ActionsPool.Allocate<TraceThroughWeaponAction>();
                 tra.speed = weaponSpeed;

@@ -108,12 +108,16 @@ namespace VALRORIO.Tests
         public void SetSpellConfigForMissingOrEmptyEntryServesEveryLevel()
         {
             Configs.GetSpellConfigs()[9] = new SpellConfig[0];
-            foreach (var spell in new[] { new SpellConfig(8, 4), new SpellConfig(9, 4) })
+            foreach (var spell in new[] { new SpellConfig(8, 2), new SpellConfig(9, 2) })
             {
                 Configs.SetSpellConfig(spell);
-                Assert.Single(Configs.GetSpellConfigs(spell.type));
                 Assert.Same(spell, Configs.GetSpellConfig(spell.type, 0));
                 Assert.Same(spell, Configs.GetSpellConfig(spell.type, 9));
+
+                var higher = new SpellConfig(spell.type, 4);
+                Configs.SetSpellConfig(higher);
+                Assert.Same(spell, Configs.GetSpellConfig(spell.type, 2));
+                Assert.Same(higher, Configs.GetSpellConfig(spell.type, 4));
             }
         }
     }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using VALRORIO.Configs;
 using VALRORIO.Data;
 using Xunit;
@@ -51,6 +52,15 @@ namespace VALRORIO.Tests
             var loserDead = result.LeftWin ? result.RightDeadWarriors : result.LeftDeadWarriors;
             var loser = result.LeftWin ? Tables.RightArmy() : Tables.LeftArmy();
             Assert.Equal(loser.AllWarriors.Count(info => !info.IsWall), loserDead.Count);
+        }
+
+        [Fact]
+        public async Task FightToEndWithoutAnArmyReturnsWithoutAResult()
+        {
+            var battle = Tables.NewBattle();
+            var run = Task.Run(() => battle.FightToEnd(null, Tables.RightArmy(), BattleMode.PVE));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
+            Assert.Null(await run);
         }
 
         [Fact]

@@ -102,6 +102,7 @@ namespace VALRORIO.Tests
             bullet.Damage(damage, monster, 1);
             battle.deltaHpManager.Flush();
             Assert.Equal(395, monster.currentHp);
+            Assert.Equal(0, monster.GetDynamicAbility(AbilityType.shield));
             Assert.Equal(-105, monster.deltaHpVerifier);
         }
 
@@ -271,6 +272,79 @@ namespace VALRORIO.Tests
             Assert.Equal(start + 4, monster.x);
             Assert.Equal(monster.left + 2f, monster.InterpolateX);
             Assert.True(monster.WarriorState == Warrior.State.fight || monster.WarriorState == Warrior.State.attack);
+        }
+
+        [Fact]
+        public void AKnockBackThatEndsEarlyReleasesTheUnitsItShovedTheFrameBefore()
+        {
+            var stab = Tables.Spells[Tables.Stab][0];
+            stab.interruptPower = 1;
+            stab.Effects = new[] { new EffectConfig(EffectConfig.Modifier.hitBack, 1, 4) };
+            var battle = Tables.NewBattle();
+            battle.PrepareFight(Tables.Army(Tables.Place(Tables.Soldier, 0, 2)),
+                Tables.Army(Tables.Place(Tables.Monster, 0, 2), Tables.Place(Tables.Monster, 1, 2)), BattleMode.PVE);
+            battle.Fight();
+            var front = RightOf(battle);
+            var back = battle.RightArmy.warriorsInBattle[1];
+            LeftOf(battle).AddEffect(0, AbilityType.shootAbs, 1, 0, null);
+            var bullet = new Bullet();
+            bullet.Initiate(LeftOf(battle), stab);
+            bullet.Execute(front, 1);
+            Run(battle, 0.04f);
+            Assert.True(back.IsHitBack);
+
+            // The pushed unit is let go by another push and can no longer be interrupted.
+            front.AddEffect(0, AbilityType.steelArmorPower, 5, 0, null);
+            front.StartWait(0.1f);
+            Run(battle, 0.04f);
+            Assert.False(back.IsHitBack);
+        }
+
+        [Fact]
+        public void AThroughRollOnAWeaponWithoutSpeedHitsAtOnce()
+        {
+            Tables.Spells[Tables.Stab][0].AffectWidth = 3;
+            var battle = StartStill("0,2", "0,2");
+            var monster = RightOf(battle);
+            LeftOf(battle).AddEffect(0, AbilityType.throughAttackScale, 1, 0, null);
+            Run(battle, 1.5f);
+            Assert.True(monster.currentHp < monster.maxHp);
+        }
+
+        [Fact]
+        public void EachBounceWeakensTheShot()
+        {
+            var arrow = Tables.Spells[Tables.Stab][0];
+            arrow.WeaponSpeed = 8;
+            arrow.bounceCount = 1;
+            arrow.bouncePower = 0.5f;
+            var battle = Tables.NewBattle();
+            battle.PrepareFight(Tables.Army(Tables.Place(Tables.Soldier, 7, 2)),
+                Tables.Army(Tables.Place(Tables.Monster, 0, 2), Tables.Place(Tables.Monster, 1, 2)), BattleMode.PVE);
+            battle.Fight();
+            LeftOf(battle).AddEffect(0, AbilityType.shootAbs, 1, 0, null);
+            arrow.StartTraceAction(LeftOf(battle), new[] { RightOf(battle) });
+            Run(battle, 3);
+            Assert.Equal(475, RightOf(battle).currentHp);
+            Assert.Equal(487.5f, battle.RightArmy.warriorsInBattle[1].currentHp);
+        }
+
+        [Theory]
+        [InlineData(SpellConfig.TargetPriority2.nearest, 0, 7)]
+        [InlineData(SpellConfig.TargetPriority2.farthest, 7, 0)]
+        public void WeakestHeroPriorityPicksAFullHeroOverANearlyDeadSoldier(SpellConfig.TargetPriority2 order, int soldierColumn, int heroColumn)
+        {
+            var battle = Tables.NewBattle();
+            battle.PrepareFight(Tables.Army(Tables.Place(Tables.Soldier, soldierColumn, 2), Tables.Place(Tables.Hero, heroColumn, 2)),
+                Tables.Army(Tables.Place(Tables.Monster, 0, 2)), BattleMode.PVE);
+            battle.Fight();
+            var soldier = battle.LeftArmy.GetNearestSoldier(RightOf(battle));
+            soldier.DeltaHp(soldier, 0, -199.9f, DamageType.Normal);
+            battle.deltaHpManager.Flush();
+            var spell = new SpellConfig(110, 0) { targetPriority = SpellConfig.TargetPriority.heroWeakest, targetPriority2 = order };
+
+            var picked = spell.Filter(RightOf(battle), new List<Warrior> { soldier, battle.LeftFirstHero }, 1);
+            Assert.Same(battle.LeftFirstHero, Assert.Single(picked));
         }
 
         [Fact]
