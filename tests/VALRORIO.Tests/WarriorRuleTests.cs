@@ -24,15 +24,17 @@ namespace VALRORIO.Tests
 
         /// <summary>
         /// By default a soldier at the left back and a monster at the right back, out of each
-        /// other's reach. The left warrior's hits always land.
+        /// other's reach; right may place several monsters, split by ';'. The left warrior's hits
+        /// always land.
         /// </summary>
         static BattleManager StartStill(string left = "7,2", string right = "7,2", int leftType = Tables.Soldier)
         {
             var leftPlace = left.Split(',');
-            var rightPlace = right.Split(',');
+            var monsters = System.Array.ConvertAll(right.Split(';'), place =>
+                Tables.Place(Tables.Monster, float.Parse(place.Split(',')[0]), float.Parse(place.Split(',')[1])));
             var battle = Tables.NewBattle();
             battle.PrepareFight(Tables.Army(Tables.Place(leftType, float.Parse(leftPlace[0]), float.Parse(leftPlace[1]))),
-                Tables.Army(Tables.Place(Tables.Monster, float.Parse(rightPlace[0]), float.Parse(rightPlace[1]))), BattleMode.PVE);
+                Tables.Army(monsters), BattleMode.PVE);
             battle.Fight();
             LeftOf(battle).AddEffect(0, AbilityType.shootAbs, 1, 0, null);
             return battle;
@@ -280,13 +282,9 @@ namespace VALRORIO.Tests
             var stab = Tables.Spells[Tables.Stab][0];
             stab.interruptPower = 1;
             stab.Effects = new[] { new EffectConfig(EffectConfig.Modifier.hitBack, 1, 4) };
-            var battle = Tables.NewBattle();
-            battle.PrepareFight(Tables.Army(Tables.Place(Tables.Soldier, 0, 2)),
-                Tables.Army(Tables.Place(Tables.Monster, 0, 2), Tables.Place(Tables.Monster, 1, 2)), BattleMode.PVE);
-            battle.Fight();
+            var battle = StartStill("0,2", "0,2;1,2");
             var front = RightOf(battle);
             var back = battle.RightArmy.warriorsInBattle[1];
-            LeftOf(battle).AddEffect(0, AbilityType.shootAbs, 1, 0, null);
             var bullet = new Bullet();
             bullet.Initiate(LeftOf(battle), stab);
             bullet.Execute(front, 1);
@@ -318,11 +316,7 @@ namespace VALRORIO.Tests
             arrow.WeaponSpeed = 8;
             arrow.bounceCount = 1;
             arrow.bouncePower = 0.5f;
-            var battle = Tables.NewBattle();
-            battle.PrepareFight(Tables.Army(Tables.Place(Tables.Soldier, 7, 2)),
-                Tables.Army(Tables.Place(Tables.Monster, 0, 2), Tables.Place(Tables.Monster, 1, 2)), BattleMode.PVE);
-            battle.Fight();
-            LeftOf(battle).AddEffect(0, AbilityType.shootAbs, 1, 0, null);
+            var battle = StartStill("7,2", "0,2;1,2");
             arrow.StartTraceAction(LeftOf(battle), new[] { RightOf(battle) });
             Run(battle, 3);
             Assert.Equal(475, RightOf(battle).currentHp);
