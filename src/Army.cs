@@ -17,7 +17,7 @@ namespace VALRORIO
         /// Holds the warriors still on the field. Dead warriors are set to null and the array is
         /// compacted only in LateUpdate, so during one frame every slot below Count is non-null.
         /// </summary>
-        internal VALRORIO.Utils.CompactArray<Warrior> warriorsInBattle = new VALRORIO.Utils.CompactArray<Warrior>();
+        internal CompactArray<Warrior> warriorsInBattle = new CompactArray<Warrior>();
 
         internal const float pendingGap = 1; // 停顿时间
 
@@ -177,7 +177,7 @@ namespace VALRORIO
 
         #endregion
 
-        internal VALRORIO.Utils.BattleRandom Random { get { return battleManager.random; } }
+        internal BattleRandom Random { get { return battleManager.random; } }
 
         // 内部函数定义
         delegate bool ValidTarget(Warrior target);
@@ -283,8 +283,8 @@ namespace VALRORIO
                 for (int i = 0; i < warriorsCount; ++i)
                 {
                     var warrior = warriorsInBattle[i];
-                    cutEnergy += warrior.GetDynamicAbility(VALRORIO.AbilityType.cutEnergy);
-                    antiCutEnergy += warrior.GetDynamicAbility(VALRORIO.AbilityType.antiCutEnergy);
+                    cutEnergy += warrior.GetDynamicAbility(AbilityType.cutEnergy);
+                    antiCutEnergy += warrior.GetDynamicAbility(AbilityType.antiCutEnergy);
                 }
             }
         }
@@ -294,7 +294,7 @@ namespace VALRORIO
         /// </summary>
         /// <param name="index"></param>
         /// <returns></returns>
-        public VALRORIO.Data.TechSegment GetTechSegment(int index)
+        public TechSegment GetTechSegment(int index)
         {
             if (armyInfo != null && armyInfo.TechSegments != null)
             {
@@ -388,7 +388,7 @@ namespace VALRORIO
                 warriors = new List<Warrior>();
                 ghosts[owner] = warriors;
             }
-            var ghostConfig = VALRORIO.Configs.ConfigsManager.Instance.GetWarriorConfig(type, level);
+            var ghostConfig = ConfigsManager.Instance.GetWarriorConfig(type, level);
             var height = ghostConfig.gridHeight;
             // For example, an owner with topGrid 2 and HeightGrid 2 has its centre at 3. Three
             // ghosts of height 1 then start at 3 - 1.5 = 1.5.
@@ -1083,7 +1083,7 @@ namespace VALRORIO
                 var left = WallEdge;
                 var right = enemy.WallEdge;
                 targetX = BattleManager.RealToPathX(left + battleManager.random.Random(right - left));
-                targetY = BattleManager.RealToPathY(battleManager.random.Random((float)battleManager.GridRows));
+                targetY = BattleManager.RealToPathY(battleManager.random.Random(battleManager.GridRows));
                 return false;
             }
         }
@@ -1388,7 +1388,7 @@ namespace VALRORIO
 
         private Warrior CreateWarrior(WarriorInfo warriorInfo, bool ghost)
         {
-            var warrior = VALRORIO.Utils.ArmyHelper.CreateWarrior(warriorInfo, armyInfo, battleManager.AllocateWarriorId(), ghost);
+            var warrior = ArmyHelper.CreateWarrior(warriorInfo, armyInfo, battleManager.AllocateWarriorId(), ghost);
             warrior.Army = this;
             SetWarriorPosition(warrior, warriorInfo.leftGrid, warriorInfo.topGrid);
             return warrior;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using VALRORIO.Utils;
 
 namespace VALRORIO.Actions
@@ -126,7 +127,7 @@ namespace VALRORIO.Actions
             Start(source);
         }
 
-        public void Start(Warrior source, System.Collections.Generic.IEnumerable<Warrior> collection)
+        public void Start(Warrior source, IEnumerable<Warrior> collection)
         {
             targets.Clear();
             if (collection != null)

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BattleMath = VALRORIO.Utils.BattleMath;
+using VALRORIO.Utils;
 using System;
 namespace VALRORIO.Path
 {
