@@ -768,7 +768,7 @@ namespace VALRORIO
             Clear();
             // There are four path cells per unit, plus one extra row on each side to match the +1
             // Y offset. With 5 grid rows that gives 22 path rows.
-            simulator = new PathManager(gridRows * 4 + 2, MaxColumns * 4);
+            simulator = new PathManager(gridRows * GridToPathScale + 2, MaxColumns * GridToPathScale);
             finishVerifier = new FinishVerifier(LeftArmy, RightArmy);
             playbackRecorder = new PlaybackRecorder();
             playbackRecorder.Start(leftArmyConfig, rightArmyConfig, randomSeed, mode);

@@ -77,7 +77,7 @@ namespace VALRORIO
 		public void Update()
 		{
 			// Assumes a fixed 0.02 s step, so 5 seconds is 250 updates.
-			accumulatedTime += 0.02f;
+			accumulatedTime += BattleManager.FixedFrameTime;
 		}
 		
 		private void Reset()

@@ -83,25 +83,25 @@ namespace VALRORIO.Actions
 			switch (type)
 			{
 			case 1:
-				criticalDelta += delta * 0.0001f;
+				criticalDelta += delta * ConfigsManager.scale;
 				break;
 			case 2:
-				tenacityDelta += delta * 0.0001f;
+				tenacityDelta += delta * ConfigsManager.scale;
 				break;
 			case 3:
-				shootDelta += delta * 0.0001f;
+				shootDelta += delta * ConfigsManager.scale;
 				break;
 			case 4:
-				missDelta += delta * 0.0001f;
+				missDelta += delta * ConfigsManager.scale;
 				break;
 			case 5:
-				damageScaleDelta += delta * 0.0001f;
+				damageScaleDelta += delta * ConfigsManager.scale;
 				break;
 			case 6:
 				extraDamageDelta += delta;
 				break;
             case 7:
-                vampDelta += delta * 0.0001f;
+                vampDelta += delta * ConfigsManager.scale;
                 break;
 			}
 		}

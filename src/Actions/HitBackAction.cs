@@ -54,7 +54,7 @@ namespace VALRORIO.Actions
 			else
 			{
 				speedXFake = initialV + BattleMath.SafeRound(a * accumulatedFrame);
-				float dis = ToActualPosition(BattleMath.SafeRound(speedXFake + 0.5f * a * 0.02f));
+				float dis = ToActualPosition(BattleMath.SafeRound(speedXFake + 0.5f * a * BattleManager.FixedFrameTime));
 				
 				hitbackComp.PrepareMove();
 				// If the source cannot rejoin the chain, or the chain is blocked, the knockback

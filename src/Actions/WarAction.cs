@@ -87,7 +87,7 @@ namespace VALRORIO.Actions
         {
             get
             {
-                return durationFrame / 50.0f;
+                return durationFrame / (float)BattleManager.FPS;
             }
 
             internal set
@@ -247,7 +247,7 @@ namespace VALRORIO.Actions
             {
                 case ExecuteType.PerSecond:
                     // Fires when the frame count is 50, 100 and so on, which is once per second.
-                    if (accumulatedFrame % 50 == 0)
+                    if (accumulatedFrame % BattleManager.FPS == 0)
                     {
                         Execute();
                     }

@@ -31,12 +31,12 @@ namespace VALRORIO.Actions
         public static int ToFakeSpeed(float value)
         {
             // For example, a speed of 16 becomes 16 * 1000 / 50 = 320 fake units per frame.
-            return BattleMath.SafeRound(value * Scale / 50.0f);
+            return BattleMath.SafeRound(value * Scale / BattleManager.FPS);
         }
 
         public static float ToActualSpeed(int value)
         {
-            return value * 50 / (float)Scale;
+            return value * BattleManager.FPS / (float)Scale;
         }
 
         public float SourceScreenX
