@@ -49,10 +49,10 @@ namespace VALRORIO
                     SpellConfig config = configs[i];
                     Spell spell = Spell.Create(config, warrior);
                     spells[i] = spell;
-                    BigSpell bigSpell = spells[i] as BigSpell;
+                    BigSpell bigSpell = spell as BigSpell;
                     if (bigSpell != null)
                     {
-                        this.bigSpell = spells[i] as BigSpell;
+                        this.bigSpell = bigSpell;
                     } else if (defaultSpell == null && spell.IsAttackToLaunch)
                     {
                         defaultSpell = spell;

@@ -25,11 +25,11 @@ namespace VALRORIO.Actions
             // For example, distance 4 at speed 16 gives 0.25 s, which is 12 or 13 frames at 50
             // frames per second.
             Duration = distance / backSpeed;
-            this.initialV = ToFakeSpeed(((leftDirection ? -backSpeed : backSpeed)) * 2);
+            this.initialV = ToFakeSpeed((leftDirection ? -backSpeed : backSpeed) * 2);
             this.speedXFake = initialV;
             // The deceleration per frame is chosen so that the speed reaches zero exactly at
             // durationFrame.
-            this.a = ((float)-this.initialV) / (float)this.durationFrame;
+            this.a = (float)-this.initialV / this.durationFrame;
 
             this.hitbackComp = new HitBackComp(leftDirection, bullet);
             this.hitbackComp.AddTarget(source);

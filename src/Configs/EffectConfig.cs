@@ -227,7 +227,7 @@ namespace VALRORIO.Configs
         {
             // If the ability type is a scale type, Initiate multiplies delta by 0.0001. Pass the
             // table value, not one that is already scaled.
-            Initiate(Modifier.changeAttByFix, (int)abilityType, (float)delta, duaration);
+            Initiate(Modifier.changeAttByFix, (int)abilityType, delta, duaration);
         }
 
         public void PrepareDamage(double attackRate, double apRate, double extraAttack)
