@@ -208,8 +208,8 @@ namespace VALRORIO.Actions
 			if(target.IsImmortal)
                 return false;
 
-			float bullentSteelPower = spellConfig.interruptPower + source.GetDynamicAbility(AbilityType.interruptPower);
-			return bullentSteelPower > target.CurrentSteelArmorPower;
+			float interruptPower = spellConfig.interruptPower + source.GetDynamicAbility(AbilityType.interruptPower);
+			return interruptPower > target.CurrentSteelArmorPower;
 		}
     }
 }

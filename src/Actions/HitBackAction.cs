@@ -9,7 +9,7 @@ namespace VALRORIO.Actions
         internal float distance;
 
         internal float backSpeed = 16.0f;
-        private float a;
+        private float acceleration;
         private int initialV;
 
         private HitBackComp hitbackComp;
@@ -29,7 +29,7 @@ namespace VALRORIO.Actions
             this.speedXFake = initialV;
             // The deceleration per frame is chosen so that the speed reaches zero exactly at
             // durationFrame.
-            this.a = (float)-this.initialV / this.durationFrame;
+            this.acceleration = (float)-this.initialV / this.durationFrame;
 
             this.hitbackComp = new HitBackComp(leftDirection, bullet);
             this.hitbackComp.AddTarget(source);
@@ -53,8 +53,8 @@ namespace VALRORIO.Actions
             }
 			else
 			{
-				speedXFake = initialV + BattleMath.SafeRound(a * accumulatedFrame);
-				float dis = ToActualPosition(BattleMath.SafeRound(speedXFake + 0.5f * a * BattleManager.FixedFrameTime));
+				speedXFake = initialV + BattleMath.SafeRound(acceleration * accumulatedFrame);
+				float dis = ToActualPosition(BattleMath.SafeRound(speedXFake + 0.5f * acceleration * BattleManager.FixedFrameTime));
 				
 				hitbackComp.PrepareMove();
 				// If the source cannot rejoin the chain, or the chain is blocked, the knockback

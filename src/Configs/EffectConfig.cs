@@ -222,12 +222,12 @@ namespace VALRORIO.Configs
         /// </summary>
         /// <param name="abilityType"></param>
         /// <param name="delta"></param>
-        /// <param name="duaration"></param>
-        public void PrepareChangeAttr(AbilityType abilityType, float delta, float duaration)
+        /// <param name="duration"></param>
+        public void PrepareChangeAttr(AbilityType abilityType, float delta, float duration)
         {
             // If the ability type is a scale type, Initiate multiplies delta by 0.0001. Pass the
             // table value, not one that is already scaled.
-            Initiate(Modifier.changeAttByFix, (int)abilityType, delta, duaration);
+            Initiate(Modifier.changeAttByFix, (int)abilityType, delta, duration);
         }
 
         public void PrepareDamage(double attackRate, double apRate, double extraAttack)
@@ -307,17 +307,17 @@ namespace VALRORIO.Configs
                     self.OnMiss += OnPassive;
                     break;
                 case RegisterMoment.nextState:
-                    // These events carry no bullet, so OnPassive2 builds one from this effect's
-                    // own spell.
-                    self.OnNextState += OnPassive2;
+                    // These events carry no bullet, so OnPassiveFromOwnSpell builds one from this
+                    // effect's own spell.
+                    self.OnNextState += OnPassiveFromOwnSpell;
                     break;
                 case RegisterMoment.perSecond:
-                    self.OnPerSecond += OnPassive2;
+                    self.OnPerSecond += OnPassiveFromOwnSpell;
                     break;
                 case RegisterMoment.useSkill:
                     // The bullet here is built from the spell being cast, not from this effect's
                     // parent spell.
-                    self.OnTriggerSpell += OnPassive3;
+                    self.OnTriggerSpell += OnPassiveFromCurrentSpell;
                     break;
                 default:
                     break;
@@ -352,13 +352,13 @@ namespace VALRORIO.Configs
                     self.OnMiss -= OnPassive;
                     break;
                 case RegisterMoment.nextState:
-                    self.OnNextState -= OnPassive2;
+                    self.OnNextState -= OnPassiveFromOwnSpell;
                     break;
                 case RegisterMoment.perSecond:
-                    self.OnPerSecond -= OnPassive2;
+                    self.OnPerSecond -= OnPassiveFromOwnSpell;
                     break;
                 case RegisterMoment.useSkill:
-                    self.OnTriggerSpell -= OnPassive3;
+                    self.OnTriggerSpell -= OnPassiveFromCurrentSpell;
                     break;
                 default:
                     break;
@@ -551,14 +551,14 @@ namespace VALRORIO.Configs
         /// Reinitializes the shared tempBullet on every trigger, so no bullet state carries over
         /// between ticks.
         /// </summary>
-        private void OnPassive2(Warrior self)
+        private void OnPassiveFromOwnSpell(Warrior self)
         {
             var bullet = self.tempBullet;
             bullet.Initiate(self, this.parentSpell);
             OnPassive(self, bullet);
         }
 
-        private void OnPassive3(Warrior self)
+        private void OnPassiveFromCurrentSpell(Warrior self)
         {
             var bullet = self.tempBullet;
             bullet.Initiate(self, self.CurrentSpell.config);
@@ -809,18 +809,18 @@ namespace VALRORIO.Configs
             float hp = 0;
             // extra0 = 0 reads the stat from the bullet's source; any other value reads it from
             // the bullet's target.
-            var target0 = extra0 == 0 ? bullet.source : bullet.target;
+            var statOwner = extra0 == 0 ? bullet.source : bullet.target;
             var abilityType = (AbilityType)(int)extra1;
             switch (abilityType)
             {
                 case AbilityType.hp:
-                    hp = target0.currentHp;
+                    hp = statOwner.currentHp;
                     break;
                 case AbilityType.maxHp:
-                    hp = target0.maxHp;
+                    hp = statOwner.maxHp;
                     break;
                 default:
-                    hp = target0.GetShowingAbility(abilityType);
+                    hp = statOwner.GetShowingAbility(abilityType);
                     break;
             }
             // Every target receives the same amount. For example, maxHp 1000 with rate 1 and
