@@ -83,25 +83,25 @@ namespace VALRORIO.Actions
 			switch (type)
 			{
 			case 1:
-				criticalDelta += delta * ConfigsManager.scale;
+				criticalDelta += ConfigsManager.ValueToScale(delta);
 				break;
 			case 2:
-				tenacityDelta += delta * ConfigsManager.scale;
+				tenacityDelta += ConfigsManager.ValueToScale(delta);
 				break;
 			case 3:
-				shootDelta += delta * ConfigsManager.scale;
+				shootDelta += ConfigsManager.ValueToScale(delta);
 				break;
 			case 4:
-				missDelta += delta * ConfigsManager.scale;
+				missDelta += ConfigsManager.ValueToScale(delta);
 				break;
 			case 5:
-				damageScaleDelta += delta * ConfigsManager.scale;
+				damageScaleDelta += ConfigsManager.ValueToScale(delta);
 				break;
 			case 6:
 				extraDamageDelta += delta;
 				break;
             case 7:
-                vampDelta += delta * ConfigsManager.scale;
+                vampDelta += ConfigsManager.ValueToScale(delta);
                 break;
 			}
 		}
